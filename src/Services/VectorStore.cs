@@ -13,6 +13,37 @@ using Newtonsoft.Json.Linq;
 namespace AlneVia.Services
 {
     /// <summary>
+    /// Options for searching the vector store
+    /// </summary>
+    public class SearchOptions
+    {
+        /// <summary>
+        /// The maximum number of results to return
+        /// </summary>
+        public int TopK { get; set; } = 5;
+
+        /// <summary>
+        /// Metadata that every result must match
+        /// </summary>
+        public Dictionary<string, string> Filter { get; set; }
+
+        /// <summary>
+        /// Whether the query is expanded by the model before it is embedded
+        /// </summary>
+        public bool EnableQueryExpansion { get; set; }
+
+        /// <summary>
+        /// Whether keyword matches add to the semantic score
+        /// </summary>
+        public bool EnableHybridSearch { get; set; }
+
+        /// <summary>
+        /// Whether the model reorders the results
+        /// </summary>
+        public bool EnableReranking { get; set; }
+    }
+
+    /// <summary>
     /// Vector store implementation for storing and retrieving document chunks using embeddings.
     /// </summary>
     public class VectorStore : IVectorStore

@@ -196,6 +196,8 @@ namespace AlneVia.Utilities
                 SetValue("Endpoints.Gemini", "https://generativelanguage.googleapis.com/v1beta/models/");
                 SetValue("Endpoints.Grok", "https://api.xai.com/v1/chat/completions");
                 SetValue("Endpoints.ElevenLabs", "https://api.elevenlabs.io/v1/text-to-speech");
+                SetValue("Endpoints.ElevenLabsVoices", "https://api.elevenlabs.io/v1/voices");
+                SetValue("Endpoints.Embeddings", "https://api.openai.com/v1/embeddings");
 
                 // Default model selections
                 SetValue("Models.OpenAI", "gpt-4o-2024-05-13");
@@ -203,6 +205,7 @@ namespace AlneVia.Utilities
                 SetValue("Models.Gemini", "gemini-pro");
                 SetValue("Models.Grok", "grok-1");
                 SetValue("Models.ElevenLabs", "eleven_multilingual_v2");
+                SetValue("Models.Embedding", "text-embedding-3-small");
 
                 // Default voice settings
                 SetValue("Voice.DefaultFemaleId", "21m00Tcm4TlvDq8ikWAM"); // Rachel
