@@ -564,8 +564,9 @@ namespace AlneVia.Services
                         continue;
                     }
                     
-                    // Check if we have more to process
-                    bool hasMore = _isSpeaking || _audioFileQueue.Count > 0 || _sentenceQueue.Count > 0 || !_isQueueFinalized;
+                    // Check if we have more to process, in the order a sentence moves: queued, being
+                    // synthesized (a throttler slot is taken), then audio
+                    bool hasMore = _isSpeaking || _sentenceQueue.Count > 0 || _processingThrottler.CurrentCount < 3 || _audioFileQueue.Count > 0 || !_isQueueFinalized;
                     
                     if (!hasMore)
                     {
@@ -641,16 +642,18 @@ namespace AlneVia.Services
                         continue;
                     }
                     
+                    // Throttle the processing to avoid creating too many audio files at once; the
+                    // slot is taken before the sentence, so a sentence is always seen in progress
+                    await _processingThrottler.WaitAsync(cancellationToken);
+
                     // Try to get a sentence to preprocess
                     string sentence;
                     if (!_sentenceQueue.TryDequeue(out sentence))
                     {
+                        _processingThrottler.Release();
                         await Task.Delay(50, cancellationToken);
                         continue;
                     }
-                    
-                    // Throttle the processing to avoid creating too many audio files at once
-                    await _processingThrottler.WaitAsync(cancellationToken);
                     
                     try
                     {

@@ -88,7 +88,7 @@ namespace AlneVia.Services
 
                         // Uses the voice selected at the time of the attempt. A SelectVoice call
                         // during retries changes the voice used by later attempts.
-                        var requestUrl = $"https://api.elevenlabs.io/v1/text-to-speech/{_selectedVoiceId}/stream?output_format=mp3_44100_128";
+                        var requestUrl = $"{_appConfig.GetValue<string>("Endpoints.ElevenLabs", "https://api.elevenlabs.io/v1/text-to-speech")}/{_selectedVoiceId}/stream?output_format=mp3_44100_128";
 
                         var request = CreateTextToSpeechRequest(text);
                         var jsonContent = JsonConvert.SerializeObject(request);
@@ -232,7 +232,7 @@ namespace AlneVia.Services
                     {
                         _logger.LogInformation("Getting available voices");
 
-                        var response = await _client.GetAsync("https://api.elevenlabs.io/v1/voices");
+                        var response = await _client.GetAsync(_appConfig.GetValue<string>("Endpoints.ElevenLabsVoices", "https://api.elevenlabs.io/v1/voices"));
                         response.EnsureSuccessStatusCode();
 
                         var content = await response.Content.ReadAsStringAsync();
@@ -360,6 +360,10 @@ namespace AlneVia.Services
         public string GetSelectedVoiceImage()
         {
             return _selectedVoiceImage;
+        }
+        public string GetSelectedVoiceId()
+        {
+            return _selectedVoiceId;
         }
 
 

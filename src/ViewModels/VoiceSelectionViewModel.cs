@@ -83,7 +83,7 @@ namespace AlneVia.ViewModels
             CloseCommand = new RelayCommand(ExecuteClose);
             
             // Initialize current voice
-            _currentVoiceId = textToSpeechService.GetSelectedVoiceName();
+            _currentVoiceId = textToSpeechService.GetSelectedVoiceId();
         }
 
         /// <summary>

@@ -57,6 +57,11 @@ namespace AlneVia.Services.Interfaces
         /// Companion to GetSelectedVoiceName for the currently selected voice.
         /// </summary>
         string GetSelectedVoiceImage();
+
+        /// <summary>
+        /// Gets the ID of the currently selected voice
+        /// </summary>
+        string GetSelectedVoiceId();
         
         /// <summary>
         /// Event raised when a voice is selected
