@@ -249,9 +249,7 @@ namespace AlneVia.Services
             var data = _chunks.Values.ToList();
             await Task.Run(() =>
             {
-                // This writes a bare chunk array, while LoadFromFile expects a SupportData object
-                // with Name and List, so a saved file does not round-trip through it.
-                File.WriteAllText(filePath, JsonConvert.SerializeObject(data));
+                File.WriteAllText(filePath, JsonConvert.SerializeObject(new SupportData { Name = _nameSupport, List = data }));
             });
         }
 
