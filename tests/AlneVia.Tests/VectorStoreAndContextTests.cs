@@ -74,6 +74,27 @@ namespace AlneVia.Tests
         }
 
         [Fact]
+        public async Task Embeddings_ScoreByCosine_AndExpansionAndReranking_FallBackWithoutTheModel()
+        {
+            var config = TestEnvironment.CreateConfig();
+            config.SetValue("Retry.Count", 0);
+            using (var service = new EmbeddingService(NullLogger<EmbeddingService>.Instance, TestEnvironment.CreateSecrets(withKeys: false), config))
+            {
+                Assert.Equal(1, service.CosineSimilarity(new List<float> { 1, 2 }, new List<float> { 2, 4 }), 6);
+                Assert.Equal(0, service.CosineSimilarity(new List<float> { 1, 0 }, new List<float> { 0, 3 }), 6);
+                Assert.Equal(0, service.CosineSimilarity(new List<float> { 0, 0 }, new List<float> { 1, 1 }));
+                Assert.Throws<ArgumentException>(() => service.CosineSimilarity(new List<float> { 1 }, new List<float> { 1, 2 }));
+
+                var error = await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => service.GetEmbeddingAsync("pool"));
+                Assert.StartsWith("API Error (Unauthorized): ", error.Message);
+
+                Assert.Equal("pool hours", await service.ExpandQueryAsync("pool hours"));
+                var chunks = Enumerable.Range(0, 3).Select(i => new DocumentChunk { ChunkId = "c" + i, Text = "text " + i }).ToList();
+                Assert.Equal(chunks.Take(2), await service.RerankResultsAsync("pool hours", chunks, 2));
+            }
+        }
+
+        [Fact]
         public async Task SavedStore_LoadsIntoANewStore_AndBadJsonKeepsTheChunks()
         {
             var chunk = new DocumentChunk

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using AlneVia.Services.Interfaces;
@@ -41,9 +42,10 @@ namespace AlneVia.Tests
         }
 
         [Fact]
-        public async Task SelectVoiceCommand_SelectsInTheService_MarksOnlyIt_AndAnnouncesIt()
+        public async Task SelectVoiceCommand_SelectsInTheService_MarksOnlyIt_AndAnnouncesIt_CloseCommandAsksToClose()
         {
             var dialogs = new RecordingDialogService();
+            using (var capture = new StandardErrorCapture())
             using (var tts = TextToSpeechTests.CreateService())
             using (var viewModel = new VoiceSelectionViewModel(NullLogger<VoiceSelectionViewModel>.Instance, tts, dialogs))
             {
@@ -57,6 +59,18 @@ namespace AlneVia.Tests
                 Assert.Equal("Alan", Assert.Single(viewModel.VoiceList, v => v.IsSelected).Name);
                 Assert.Equal("standin-voice-alan", announced);
                 Assert.Equal(new[] { "toast: Voice selected: Alan" }, dialogs.Shown);
+
+                bool closed = false;
+                viewModel.CloseRequested += (s, e) => closed = true;
+                viewModel.CloseCommand.Execute(null);
+                Assert.True(closed);
+
+                // The test phrase is spoken with the new voice; its file goes once it has played
+                TestEnvironment.WaitUntil(() => capture.Text.Contains("[audio stand-in] playing "), "the test phrase");
+                var file = capture.Text.Substring(capture.Text.IndexOf("playing ") + 8).Split(' ')[0];
+                TestEnvironment.WaitUntil(() => !File.Exists(file), "the test phrase to end");
+                Assert.Contains("/text-to-speech/standin-voice-alan/stream?output_format=mp3_44100_128 {\"text\":\"This is a test of the selected voice.\"",
+                    TestEnvironment.Requests);
             }
         }
 
