@@ -56,18 +56,7 @@ namespace AlneVia
                 else
                     appConfig.Save();
 
-                // The audio queue raises its events on a dispatcher, pumped here as a UI thread would
-                Dispatcher dispatcher = null;
-                using (var dispatcherReady = new ManualResetEventSlim())
-                {
-                    new Thread(() =>
-                    {
-                        dispatcher = Dispatcher.CurrentDispatcher;
-                        dispatcherReady.Set();
-                        Dispatcher.Run();
-                    }) { IsBackground = true }.Start();
-                    dispatcherReady.Wait();
-                }
+                var dispatcher = StartDispatcher();
 
                 using (var embeddingService = new EmbeddingService(loggerFactory.CreateLogger<EmbeddingService>(), secretManager, appConfig))
                 using (var aiService = new AIStreamingService(loggerFactory.CreateLogger<AIStreamingService>(), secretManager, appConfig))
@@ -122,6 +111,26 @@ namespace AlneVia
                 }
                 return 0;
             }
+        }
+
+        /// <summary>
+        /// The dispatcher that the audio queue raises its events on, pumped by a background
+        /// thread as a UI thread would pump it
+        /// </summary>
+        public static Dispatcher StartDispatcher()
+        {
+            Dispatcher dispatcher = null;
+            using (var ready = new ManualResetEventSlim())
+            {
+                new Thread(() =>
+                {
+                    dispatcher = Dispatcher.CurrentDispatcher;
+                    ready.Set();
+                    Dispatcher.Run();
+                }) { IsBackground = true }.Start();
+                ready.Wait();
+            }
+            return dispatcher;
         }
 
         /// <summary>

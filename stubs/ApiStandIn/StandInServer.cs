@@ -80,22 +80,29 @@ namespace ApiStandIn
                 _log.Flush();
 
                 string path = request.Url.AbsolutePath;
+                Func<Task> handler = null;
                 if (request.HttpMethod == "POST" && path == "/openai/v1/chat/completions")
-                    await OpenAiChatAsync(request, response, body);
+                    handler = () => OpenAiChatAsync(response, body);
                 else if (request.HttpMethod == "POST" && path == "/openai/v1/embeddings")
-                    await OpenAiEmbeddingsAsync(request, response, body);
+                    handler = () => OpenAiEmbeddingsAsync(response, body);
                 else if (request.HttpMethod == "POST" && path == "/claude/v1/messages")
-                    await ClaudeMessagesAsync(request, response, body);
+                    handler = () => ClaudeMessagesAsync(response, body);
                 else if (request.HttpMethod == "POST" && GeminiRoute.IsMatch(path))
-                    await GeminiStreamAsync(request, response, body);
+                    handler = () => GeminiStreamAsync(response, body);
                 else if (request.HttpMethod == "POST" && path == "/grok/v1/chat/completions")
-                    await GrokChatAsync(request, response, body);
+                    handler = () => GrokChatAsync(response, body);
                 else if (request.HttpMethod == "POST" && SpeechRoute.IsMatch(path))
-                    await TextToSpeechAsync(request, response, body);
+                    handler = () => TextToSpeechAsync(response, body);
                 else if (request.HttpMethod == "GET" && path == "/elevenlabs/v1/voices")
-                    await VoicesAsync(request, response);
-                else
+                    handler = () => VoicesAsync(response);
+
+                string service = path.Split('/')[1];
+                if (handler == null)
                     await WriteJsonAsync(response, 404, new JObject { ["error"] = new JObject { ["message"] = "Not found: " + path } });
+                else if (!HasKey(service, request))
+                    await WriteJsonAsync(response, 401, Unauthorized(service));
+                else
+                    await handler();
             }
             catch (Exception ex)
             {
@@ -108,13 +115,8 @@ namespace ApiStandIn
         }
 
         // OpenAI: a Bearer key; with "stream": true, server-sent deltas ending with [DONE]
-        private async Task OpenAiChatAsync(HttpListenerRequest request, HttpListenerResponse response, string body)
+        private async Task OpenAiChatAsync(HttpListenerResponse response, string body)
         {
-            if (!HasBearerKey(request))
-            {
-                await WriteJsonAsync(response, 401, OpenAiError("Incorrect API key provided."));
-                return;
-            }
 
             var json = JObject.Parse(body);
             string reply = LastUserText(json["messages"]);
@@ -136,13 +138,8 @@ namespace ApiStandIn
         }
 
         // OpenAI embeddings: lower-cased words hashed into buckets, normalised
-        private async Task OpenAiEmbeddingsAsync(HttpListenerRequest request, HttpListenerResponse response, string body)
+        private async Task OpenAiEmbeddingsAsync(HttpListenerResponse response, string body)
         {
-            if (!HasBearerKey(request))
-            {
-                await WriteJsonAsync(response, 401, OpenAiError("Incorrect API key provided."));
-                return;
-            }
 
             string input = JObject.Parse(body).Value<string>("input") ?? string.Empty;
             await WriteJsonAsync(response, 200, new JObject
@@ -152,17 +149,8 @@ namespace ApiStandIn
         }
 
         // Anthropic: an x-api-key; event/data lines with content_block_delta, ending with message_stop
-        private async Task ClaudeMessagesAsync(HttpListenerRequest request, HttpListenerResponse response, string body)
+        private async Task ClaudeMessagesAsync(HttpListenerResponse response, string body)
         {
-            if (string.IsNullOrEmpty(request.Headers["x-api-key"]))
-            {
-                await WriteJsonAsync(response, 401, new JObject
-                {
-                    ["type"] = "error",
-                    ["error"] = new JObject { ["type"] = "authentication_error", ["message"] = "x-api-key header is required" }
-                });
-                return;
-            }
 
             string reply = LastUserText(JObject.Parse(body)["messages"]);
             var lines = new List<string> { "event: message_start\ndata: {\"type\":\"message_start\"}\n\n" };
@@ -177,16 +165,8 @@ namespace ApiStandIn
         }
 
         // Gemini: a key= in the query; a JSON array streamed one object a line, ending with STOP
-        private async Task GeminiStreamAsync(HttpListenerRequest request, HttpListenerResponse response, string body)
+        private async Task GeminiStreamAsync(HttpListenerResponse response, string body)
         {
-            if (string.IsNullOrEmpty(request.QueryString["key"]))
-            {
-                await WriteJsonAsync(response, 401, new JObject
-                {
-                    ["error"] = new JObject { ["code"] = 401, ["message"] = "API key not valid. Please pass a valid API key.", ["status"] = "UNAUTHENTICATED" }
-                });
-                return;
-            }
 
             var contents = JObject.Parse(body)["contents"] as JArray ?? new JArray();
             string reply = contents.Reverse()
@@ -217,13 +197,8 @@ namespace ApiStandIn
         }
 
         // xAI, as this code reads it: one JSON object a line, ending with a finish_reason
-        private async Task GrokChatAsync(HttpListenerRequest request, HttpListenerResponse response, string body)
+        private async Task GrokChatAsync(HttpListenerResponse response, string body)
         {
-            if (!HasBearerKey(request))
-            {
-                await WriteJsonAsync(response, 401, OpenAiError("Incorrect API key provided."));
-                return;
-            }
 
             string reply = LastUserText(JObject.Parse(body)["messages"]);
             var lines = Chunks(reply).Select(chunk => Compact(new JObject
@@ -235,13 +210,8 @@ namespace ApiStandIn
         }
 
         // ElevenLabs: an xi-api-key; a WAV with a short tone for each character of the text
-        private async Task TextToSpeechAsync(HttpListenerRequest request, HttpListenerResponse response, string body)
+        private async Task TextToSpeechAsync(HttpListenerResponse response, string body)
         {
-            if (string.IsNullOrEmpty(request.Headers["xi-api-key"]))
-            {
-                await WriteJsonAsync(response, 401, ElevenLabsError());
-                return;
-            }
 
             string text = JObject.Parse(body).Value<string>("text") ?? string.Empty;
             byte[] audio = Synthesize(text);
@@ -253,13 +223,8 @@ namespace ApiStandIn
             await response.OutputStream.WriteAsync(audio, 0, audio.Length);
         }
 
-        private async Task VoicesAsync(HttpListenerRequest request, HttpListenerResponse response)
+        private async Task VoicesAsync(HttpListenerResponse response)
         {
-            if (string.IsNullOrEmpty(request.Headers["xi-api-key"]))
-            {
-                await WriteJsonAsync(response, 401, ElevenLabsError());
-                return;
-            }
 
             JObject Voice(string id, string name, string gender) => new JObject
             {
@@ -278,22 +243,53 @@ namespace ApiStandIn
             });
         }
 
-        private static bool HasBearerKey(HttpListenerRequest request)
+        /// <summary>
+        /// Each service's own key: a Bearer token, x-api-key, key= in the query, or xi-api-key
+        /// </summary>
+        private static bool HasKey(string service, HttpListenerRequest request)
         {
-            string authorization = request.Headers["Authorization"] ?? string.Empty;
-            return authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
-                && authorization.Substring(7).Trim().Length > 0;
+            switch (service)
+            {
+                case "claude":
+                    return !string.IsNullOrEmpty(request.Headers["x-api-key"]);
+                case "gemini":
+                    return !string.IsNullOrEmpty(request.QueryString["key"]);
+                case "elevenlabs":
+                    return !string.IsNullOrEmpty(request.Headers["xi-api-key"]);
+                default:
+                    string authorization = request.Headers["Authorization"] ?? string.Empty;
+                    return authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+                        && authorization.Substring(7).Trim().Length > 0;
+            }
         }
 
-        private static JObject OpenAiError(string message) => new JObject
+        /// <summary>
+        /// The error body each service answers a missing key with
+        /// </summary>
+        private static JObject Unauthorized(string service)
         {
-            ["error"] = new JObject { ["message"] = message, ["type"] = "invalid_request_error", ["code"] = "invalid_api_key" }
-        };
-
-        private static JObject ElevenLabsError() => new JObject
-        {
-            ["detail"] = new JObject { ["status"] = "invalid_api_key", ["message"] = "Invalid API key" }
-        };
+            switch (service)
+            {
+                case "claude":
+                    return new JObject
+                    {
+                        ["type"] = "error",
+                        ["error"] = new JObject { ["type"] = "authentication_error", ["message"] = "x-api-key header is required" }
+                    };
+                case "gemini":
+                    return new JObject
+                    {
+                        ["error"] = new JObject { ["code"] = 401, ["message"] = "API key not valid. Please pass a valid API key.", ["status"] = "UNAUTHENTICATED" }
+                    };
+                case "elevenlabs":
+                    return new JObject { ["detail"] = new JObject { ["status"] = "invalid_api_key", ["message"] = "Invalid API key" } };
+                default:
+                    return new JObject
+                    {
+                        ["error"] = new JObject { ["message"] = "Incorrect API key provided.", ["type"] = "invalid_request_error", ["code"] = "invalid_api_key" }
+                    };
+            }
+        }
 
         private static string LastUserText(JToken messages)
         {

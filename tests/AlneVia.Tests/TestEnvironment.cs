@@ -21,7 +21,7 @@ namespace AlneVia.Tests
     {
         private static readonly Lazy<StandInServer> Server = new Lazy<StandInServer>(StartServer);
         private static readonly StringWriter RequestLog = new StringWriter();
-        private static readonly Lazy<Dispatcher> UiDispatcher = new Lazy<Dispatcher>(StartDispatcher);
+        private static readonly Lazy<Dispatcher> UiDispatcher = new Lazy<Dispatcher>(Program.StartDispatcher);
 
         public static readonly string[] KeyNames = { "OpenAI.ApiKey", "Claude.ApiKey", "Gemini.ApiKey", "Grok.ApiKey", "ElevenLabs.ApiKey" };
 
@@ -73,7 +73,7 @@ namespace AlneVia.Tests
         }
 
         /// <summary>
-        /// A dispatcher pumped by a background thread, as the program's UI thread would
+        /// The dispatcher the program starts for the audio queue
         /// </summary>
         public static Dispatcher Dispatcher => UiDispatcher.Value;
 
@@ -105,22 +105,6 @@ namespace AlneVia.Tests
             var server = new StandInServer(new LockedWriter(RequestLog));
             server.Start(FreePort());
             return server;
-        }
-
-        private static Dispatcher StartDispatcher()
-        {
-            Dispatcher dispatcher = null;
-            using (var ready = new ManualResetEventSlim())
-            {
-                new Thread(() =>
-                {
-                    dispatcher = Dispatcher.CurrentDispatcher;
-                    ready.Set();
-                    Dispatcher.Run();
-                }) { IsBackground = true }.Start();
-                ready.Wait();
-            }
-            return dispatcher;
         }
 
         /// <summary>
