@@ -93,10 +93,10 @@ namespace AlneVia.Models
                 .ToList();
 
 
-            // Messages are walked from oldest to newest, so the break drops the newest ones once
+            // Messages are walked from newest to oldest, so the break drops the oldest ones once
             // the limit is hit. Example: prompt 15000 plus messages of 800 and 300 characters
-            // keeps only the 800.
-            foreach (var message in recentMessages)
+            // keeps only the 300.
+            foreach (var message in Enumerable.Reverse(recentMessages))
             {
                 var messageInfo = message.ToMessageInfo();
                 // A message with null Content throws here.
@@ -111,7 +111,8 @@ namespace AlneVia.Models
 
 
 
-                result.Add(messageInfo);
+                // Inserted after the system prompt, so the kept messages stay oldest first
+                result.Insert(1, messageInfo);
                 totalCharacters += messageLength;
             }
 

@@ -52,12 +52,14 @@ namespace AlneVia.Tests
             var messages = await history.GetContextMessages("message 11");
             Assert.Equal(Enumerable.Range(2, 10).Select(i => "message " + i), messages.Skip(1).Select(m => m.Content));
 
-            // The walk stops at the first message that would pass the budget
+            // The walk from the newest stops at the first message that would pass the budget
             history.ClearHistory();
             Add(history, 0, "user", new string('a', 15000));
             Add(history, 1, "assistant", new string('b', 2000));
             Add(history, 2, "user", "short");
-            Assert.Equal(new[] { "system", "user" }, (await history.GetContextMessages("short")).Select(m => m.Role));
+            var kept = await history.GetContextMessages("short");
+            Assert.Equal(new[] { "system", "assistant", "user" }, kept.Select(m => m.Role));
+            Assert.Equal("short", kept[2].Content);
         }
 
         [Fact]
