@@ -491,9 +491,9 @@ namespace AlneVia.Services
             
             foreach (var abbr in COMMON_ABBREVIATIONS)
             {
-                // This is a plain suffix test, so a word like "taco." also matches "co." and is
-                // treated as an abbreviation.
-                if (text.EndsWith(abbr, StringComparison.OrdinalIgnoreCase))
+                // The abbreviation must be a whole word, so "taco." does not match "co."
+                if (text.EndsWith(abbr, StringComparison.OrdinalIgnoreCase) &&
+                    (text.Length == abbr.Length || !char.IsLetter(text[text.Length - abbr.Length - 1])))
                 {
                     return true;
                 }
@@ -528,18 +528,8 @@ namespace AlneVia.Services
             if (char.IsLetter(beforePeriod) && (periodPos == 1 || !char.IsLetter(text[periodPos - 2])))
                 return true; // Single letter before period
                 
-            // Check for known abbreviations near the period
-            int start = Math.Max(0, periodPos - 5);
-            int length = Math.Min(10, text.Length - start);
-            string environment = text.Substring(start, length).ToLower();
-            
-            foreach (var abbr in COMMON_ABBREVIATIONS)
-            {
-                if (environment.Contains(abbr))
-                    return true;
-            }
-            
-            return false;
+            // Check for a known abbreviation that ends at the period
+            return EndsWithAbbreviation(text.Substring(0, periodPos + 1));
         }
 
         /// <summary>
@@ -547,15 +537,19 @@ namespace AlneVia.Services
         /// </summary>
         private async Task ProcessSentenceQueueAsync()
         {
+            // Cancelled with the current token, and when this loop ends, so the loop and the
+            // preprocessor it starts stop together
+            var loopCancellation = CancellationTokenSource.CreateLinkedTokenSource(_cancellationTokenSource.Token);
+            bool hasMore = true;
             try
             {
                 _logger.LogInformation("Starting sentence processing queue");
                 
                 // Create a background preprocessing task
-                Task preprocessingTask = Task.Run(() => PreprocessSentencesAsync(_cancellationTokenSource.Token));
+                Task preprocessingTask = Task.Run(() => PreprocessSentencesAsync(loopCancellation.Token));
                 
                 // Main playback loop
-                while (!_cancellationTokenSource.IsCancellationRequested)
+                while (!loopCancellation.IsCancellationRequested)
                 {
                     // If user is controlling the speech, wait until control is released
                     if (_isUnderUserControl)
@@ -565,8 +559,17 @@ namespace AlneVia.Services
                     }
                     
                     // Check if we have more to process, in the order a sentence moves: queued, being
-                    // synthesized (a throttler slot is taken), then audio
-                    bool hasMore = _isSpeaking || _sentenceQueue.Count > 0 || _processingThrottler.CurrentCount < 3 || _audioFileQueue.Count > 0 || !_isQueueFinalized;
+                    // synthesized (a throttler slot is taken), then audio. The loop decides to end
+                    // under the lock that EnqueueTextChunk takes, so a later chunk starts a new loop
+                    lock (_processingLock)
+                    {
+                        hasMore = _isSpeaking || _sentenceQueue.Count > 0 || _processingThrottler.CurrentCount < 3 || _audioFileQueue.Count > 0 || !_isQueueFinalized;
+                        if (!hasMore)
+                        {
+                            _isProcessing = false;
+                            loopCancellation.Cancel();
+                        }
+                    }
                     
                     if (!hasMore)
                     {
@@ -597,10 +600,8 @@ namespace AlneVia.Services
                     }
                 }
 
-                _isProcessing = false;
-                
                 // Notify completion if not cancelled
-                if (!_cancellationTokenSource.IsCancellationRequested)
+                if (!hasMore)
                 {
                     OnStateChanged("completed");
                 }
@@ -615,7 +616,11 @@ namespace AlneVia.Services
             }
             finally
             {
-                _isProcessing = false;
+                // A loop that ran out of work cleared the flag under the lock already
+                if (hasMore)
+                    _isProcessing = false;
+                loopCancellation.Cancel();
+                loopCancellation.Dispose();
             }
         }
 
@@ -731,11 +736,12 @@ namespace AlneVia.Services
                 
                 _outputDevice.Play();
                 
-                // Wait for playback to complete or cancellation
-                await Task.WhenAny(
-                    playbackCompletionSource.Task,
-                    Task.Delay(Timeout.Infinite, _cancellationTokenSource.Token)
-                );
+                // Wait for playback to complete or cancellation; the registration on the token
+                // ends with the wait
+                using (_cancellationTokenSource.Token.Register(() => playbackCompletionSource.TrySetResult(true)))
+                {
+                    await playbackCompletionSource.Task;
+                }
             }
             catch (OperationCanceledException)
             {

@@ -55,6 +55,22 @@ namespace AlneVia.Tests
                 // A reply of one sentence is spoken with it, not with the next reply
                 Feed(queue, "Only this.");
                 TestEnvironment.WaitUntil(() => Played(capture).Length == 4, "a one-sentence reply");
+
+                // After two finished replies, a reply's sentences are still synthesized one after
+                // another (each takes the stand-in 150 ms), so they are played in order
+                Thread.Sleep(500);
+                before = TestEnvironment.Requests;
+                var watch = Stopwatch.StartNew();
+                var arrivals = new System.Collections.Generic.List<long>();
+                Feed(queue, "One more sentence. Two more sentences. Three more sentences. Four.");
+                TestEnvironment.WaitUntil(() =>
+                {
+                    while (arrivals.Count < Spoken(before).Length)
+                        arrivals.Add(watch.ElapsedMilliseconds);
+                    return arrivals.Count >= 3;
+                }, "three syntheses");
+                Assert.True(arrivals[2] - arrivals[0] >= 250, string.Join(", ", arrivals));
+                TestEnvironment.WaitUntil(() => Played(capture).Length == 8, "the third reply");
             }
         }
 
@@ -98,6 +114,24 @@ namespace AlneVia.Tests
                 // The cleared queue takes the next reply
                 Feed(queue, "Next reply.");
                 TestEnvironment.WaitUntil(() => Played(capture).Length == played + 1, "the next reply");
+            }
+        }
+
+        [Fact]
+        public async Task SpeakText_DuringAReply_LeavesTheQueueToSpeakTheRestOfIt()
+        {
+            using (var capture = new StandardErrorCapture())
+            using (var tts = TextToSpeechTests.CreateService())
+            using (var queue = new AudioQueueService(NullLogger<AudioQueueService>.Instance, tts, TestEnvironment.Dispatcher))
+            {
+                queue.EnqueueTextChunk("This first sentence is long enough to take more than a second to play through. ");
+                TestEnvironment.WaitUntil(() => Played(capture).Length == 1, "the first sentence");
+
+                await queue.SpeakTextAsync("Welcome to the assistant.");
+                var before = TestEnvironment.Requests;
+                Feed(queue, "The rest of the reply.");
+                TestEnvironment.WaitUntil(() => Played(capture).Length == 3, "the rest of the reply");
+                Assert.Equal("The rest of the reply.", Assert.Single(Spoken(before)).Trim());
             }
         }
     }
