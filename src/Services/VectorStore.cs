@@ -153,12 +153,15 @@ namespace AlneVia.Services
 
             // Calculate similarity scores for all filtered chunks with expanded query
             var initialResults = filteredChunks
-                .Select(c =>
+                .Select(c => new DocumentChunk
                 {
-                    // RelevanceScore is written onto the stored chunk itself, so concurrent
-                    // searches overwrite each other's scores on shared chunks.
-                    c.RelevanceScore = _embeddingService.CosineSimilarity(expandedQueryEmbedding, c.Embedding);
-                    return c;
+                    // Each search scores its own copy of a stored chunk, so concurrent searches
+                    // keep their own scores.
+                    ChunkId = c.ChunkId,
+                    Text = c.Text,
+                    Embedding = c.Embedding,
+                    Metadata = c.Metadata,
+                    RelevanceScore = _embeddingService.CosineSimilarity(expandedQueryEmbedding, c.Embedding)
                 })
                 .OrderByDescending(c => c.RelevanceScore)
                 .Take(options.TopK * 2) // Get more results to potentially rerank
@@ -276,12 +279,11 @@ namespace AlneVia.Services
                     // The argument is JSON text, not a path, despite the method name.
                     var data = JsonConvert.DeserializeObject<SupportData>(json);
                     if (data == null) return false;
-                    // The name is set before the list is checked, so it can change even when the
-                    // load then fails.
-                    _nameSupport = data.Name;
-                    // If List is missing, the foreach below throws and the catch returns false,
-                    // but only after the name has already been replaced.
                     var chunks = data.List;
+                    // A missing list or a chunk without an id fails the load before the name or
+                    // the chunks change.
+                    if (chunks == null || chunks.Any(c => c?.ChunkId == null)) return false;
+                    _nameSupport = data.Name;
 
                     // The existing store is cleared only once parsing has succeeded, so invalid
                     // JSON leaves the previous chunks in place.

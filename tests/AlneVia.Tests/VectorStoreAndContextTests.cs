@@ -44,6 +44,11 @@ namespace AlneVia.Tests
             Assert.StartsWith("Breakfast is served", results[0].Text);
             Assert.True(results[0].RelevanceScore > results[1].RelevanceScore);
 
+            // Another search leaves the scores of these results as they were
+            var score = results[0].RelevanceScore;
+            await store.SearchAsync("swimming pool and gym", 2);
+            Assert.Equal(score, results[0].RelevanceScore);
+
             var filtered = await store.SearchAsync("open", 5, new Dictionary<string, string> { ["category"] = "facilities" });
             Assert.Equal("The swimming pool and the gym are open from six until ten.", Assert.Single(filtered).Text);
         }
