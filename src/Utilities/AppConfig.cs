@@ -151,8 +151,7 @@ namespace AlneVia.Utilities
         {
             try
             {
-                // Without a file the tree is reset to empty rather than to defaults, dropping the
-                // defaults built in the constructor.
+                // Without a file the tree is reset to the defaults.
                 if (File.Exists(_configFilePath))
                 {
                     var json = File.ReadAllText(_configFilePath);
@@ -164,16 +163,16 @@ namespace AlneVia.Utilities
                 }
                 else
                 {
-                    _configData = new ExpandoObject();
+                    InitializeDefaultConfig();
                     _logger.LogInformation("No configuration file found, creating new");
                 }
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error loading configuration");
-                // A file that fails to read or parse leaves an empty tree, so every lookup falls
-                // back to the caller's default until values are set again.
-                _configData = new ExpandoObject();
+                // A file that fails to read or parse leaves the defaults, so lookups and a later
+                // Save use them rather than an empty tree.
+                InitializeDefaultConfig();
             }
 
         }

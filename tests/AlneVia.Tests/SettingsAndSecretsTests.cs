@@ -36,7 +36,7 @@ namespace AlneVia.Tests
         }
 
         [Fact]
-        public void Settings_SaveThenReload_KeepValues_AndReloadWithoutAFile_Empties()
+        public void Settings_SaveThenReload_KeepValues_AndReloadWithoutAFile_GivesTheDefaults()
         {
             var saved = NewConfig();
             saved.SetValue("Models.OpenAI", "gpt-saved");
@@ -51,7 +51,7 @@ namespace AlneVia.Tests
 
             File.Delete(Path.Combine(Folder, "config.json"));
             reloaded.Reload();
-            Assert.Equal("fallback", reloaded.GetValue("Models.OpenAI", "fallback"));
+            Assert.Equal("gpt-4o-2024-05-13", reloaded.GetValue("Models.OpenAI", "fallback"));
         }
 
         [Fact]
