@@ -27,6 +27,9 @@ namespace AlneVia.Services
         private readonly ISecretManager _secretManager;
         private readonly IAppConfig _appConfig;
         private CancellationTokenSource _cancellationTokenSource;
+        // Held while a query's flag changes, so a reply that ends late cannot clear the flag of
+        // the query that replaced it
+        private readonly object _respondingLock = new object();
 
         public event EventHandler<string> ResponseChunkReceived;
         public event EventHandler ResponseCompleted;
@@ -49,20 +52,27 @@ namespace AlneVia.Services
 
         public async Task SendQueryWithStreamingResponseAsync(List<MessageInfo> messages, AIServiceType serviceType = AIServiceType.GPT)
         {
+            // This query's token: once a newer query has cancelled it, this query leaves the flag
+            // to the newer one
+            CancellationToken queryToken = default;
             try
             {
                 _logger.LogInformation("Sending query to {ServiceType} with {MessageCount} messages", serviceType, messages.Count);
                 
-                // A new query replaces the running one instead of queuing behind it.
-                if (_isResponding)
+                lock (_respondingLock)
                 {
-                    CancelCurrentOperation();
+                    // A new query replaces the running one instead of queuing behind it.
+                    if (_isResponding)
+                    {
+                        CancelCurrentOperation();
+                    }
+
+                    _isResponding = true;
+                    // A fresh source is required because the previous one may already be cancelled,
+                    // and a cancelled token would end the new request at once.
+                    _cancellationTokenSource = new CancellationTokenSource();
+                    queryToken = _cancellationTokenSource.Token;
                 }
-                
-                _isResponding = true;
-                // A fresh source is required because the previous one may already be cancelled,
-                // and a cancelled token would end the new request at once.
-                _cancellationTokenSource = new CancellationTokenSource();
                 // The role and content values are copied as given. Role names must already match
                 // what the target service accepts.
                 List<Message> internalMessages = messages.Select(m => new Message { role = m.Role, content = m.Content }).ToList();
@@ -81,7 +91,9 @@ namespace AlneVia.Services
                 // query without cancelling this finished one.
                 Action onCompleted = () =>
                 {
-                    _isResponding = false;
+                    lock (_respondingLock)
+                        if (!queryToken.IsCancellationRequested)
+                            _isResponding = false;
                     _logger.LogInformation("Response completed from {ServiceType}", serviceType);
                     ResponseCompleted?.Invoke(this, EventArgs.Empty);
                 };
@@ -90,7 +102,9 @@ namespace AlneVia.Services
                 // completion.
                 Action<Exception> onError = (ex) =>
                 {
-                    _isResponding = false;
+                    lock (_respondingLock)
+                        if (!queryToken.IsCancellationRequested)
+                            _isResponding = false;
                     _logger.LogError(ex, "Error in AI response from {ServiceType}", serviceType);
                     ResponseError?.Invoke(this, ex);
                 };
@@ -119,12 +133,16 @@ namespace AlneVia.Services
             {
                 _logger.LogInformation("Operation was cancelled");
                 // A cancel raises no error event. The caller asked for it.
-                _isResponding = false;
+                lock (_respondingLock)
+                    if (!queryToken.IsCancellationRequested)
+                        _isResponding = false;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Exception in streaming request");
-                _isResponding = false;
+                lock (_respondingLock)
+                    if (!queryToken.IsCancellationRequested)
+                        _isResponding = false;
                 ResponseError?.Invoke(this, ex);
             }
         }
@@ -168,6 +186,8 @@ namespace AlneVia.Services
             Action<Exception> onError = null,
             CancellationToken cancellationToken = default)
         {
+            // Set once the server answers; a failure before that goes to the retry wrapper
+            bool answered = false;
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -260,6 +280,7 @@ namespace AlneVia.Services
                 {
                     using (WebResponse response = await request.GetResponseAsync().ConfigureAwait(false))
                     {
+                        answered = true;
                         using (Stream streamReader = response.GetResponseStream())
                         {
                             using (StreamReader reader = new StreamReader(streamReader))
@@ -334,15 +355,14 @@ namespace AlneVia.Services
                                 $"API Error ({((HttpWebResponse)webEx.Response).StatusCode}): {errorResponse}", 
                                 webEx);
                                 
-                            // HTTP failures are reported through onError and are not rethrown. The
-                            // surrounding catch blocks also swallow everything else, so
-                            // StreamPostAI finishes normally even after a failure.
+                            // HTTP failures are reported through onError and are not rethrown. A
+                            // request that got no answer is rethrown for the retry wrapper.
                             onError?.Invoke(enrichedException);
                         }
                     }
                     else
                     {
-                        onError?.Invoke(webEx);
+                        throw;
                     }
                 }
                 catch (OperationCanceledException)
@@ -356,6 +376,11 @@ namespace AlneVia.Services
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
+                    // A request that got no answer, such as a refused connection, goes to the
+                    // retry wrapper, which raises the error once its retries run out. A reply cut
+                    // off midway is not asked for again.
+                    if (!answered)
+                        throw;
                     _logger.LogError(er, "Error in StreamPostAI");
                     onError?.Invoke(er);
                 }

@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using AlneVia.Services;
 using AlneVia.Services.Enums;
+using AlneVia.Utilities;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -21,11 +26,11 @@ namespace AlneVia.Tests
             public readonly List<Exception> Errors = new List<Exception>();
         }
 
-        private static async Task<Reply> AskAsync(AIServiceType serviceType, bool withKeys, Action<AIStreamingService> onFirstChunk = null)
+        private static async Task<Reply> AskAsync(AIServiceType serviceType, bool withKeys, Action<AIStreamingService> onFirstChunk = null, AppConfig config = null)
         {
             var reply = new Reply();
             using (var service = new AIStreamingService(NullLogger<AIStreamingService>.Instance,
-                TestEnvironment.CreateSecrets(withKeys), TestEnvironment.CreateConfig()))
+                TestEnvironment.CreateSecrets(withKeys), config ?? TestEnvironment.CreateConfig()))
             {
                 service.ResponseChunkReceived += (s, chunk) =>
                 {
@@ -76,6 +81,48 @@ namespace AlneVia.Tests
             Assert.StartsWith("API Error (Unauthorized): ", error.Message);
             Assert.Equal(0, reply.Chunks);
             Assert.Equal(0, reply.Completed);
+        }
+
+        [Fact]
+        public async Task RequestThatGetsNoAnswer_IsRetried_ThenRaisesOneError()
+        {
+            // A server that reads each request and closes the connection without an answer
+            int attempts = 0;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                _ = Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        using (var client = await listener.AcceptTcpClientAsync())
+                        using (var reader = new StreamReader(client.GetStream()))
+                        {
+                            Interlocked.Increment(ref attempts);
+                            int length = 0;
+                            string line;
+                            while ((line = reader.ReadLine()) != "")
+                                if (line.StartsWith("Content-Length:"))
+                                    length = int.Parse(line.Substring(15));
+                            reader.ReadBlock(new char[length], 0, length);
+                        }
+                    }
+                });
+                var config = TestEnvironment.CreateConfig();
+                config.SetValue("Endpoints.OpenAI", $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/v1/chat/completions");
+                config.SetValue("Retry.InitialDelay", 1);
+
+                var reply = await AskAsync(AIServiceType.GPT, withKeys: true, config: config);
+
+                Assert.Equal(4, attempts);
+                Assert.Single(reply.Errors);
+                Assert.Equal(0, reply.Completed);
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
