@@ -348,6 +348,10 @@ namespace AlneVia.Services
                         Metadata = new Dictionary<string, string>()
                     });
                 }
+
+                // A window that reached the end of the text holds all that is left
+                if (i + length >= text.Length)
+                    break;
             }
             
             return chunks;

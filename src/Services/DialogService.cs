@@ -152,14 +152,17 @@ namespace AlneVia.Services
                 };
 
                 // The window is closed only after the fade-out finishes, so the toast stays
-                // visible for another 300 ms after this returns.
+                // visible for another 300 ms after this returns. The handler closes this toast's
+                // window, not a newer toast that the field holds by then.
+                var toastWindow = _toastWindow;
                 fadeOutAnimation.Completed += (s, e) =>
                 {
-                    _toastWindow?.Close();
-                    _toastWindow = null;
+                    toastWindow.Close();
+                    if (_toastWindow == toastWindow)
+                        _toastWindow = null;
                 };
 
-                _toastWindow.BeginAnimation(UIElement.OpacityProperty, fadeOutAnimation);
+                toastWindow.BeginAnimation(UIElement.OpacityProperty, fadeOutAnimation);
             }
         }
     }
