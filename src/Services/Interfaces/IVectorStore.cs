@@ -70,8 +70,8 @@ namespace AlneVia.Services.Interfaces
         /// <summary>
         /// Loads document chunks from JSON data.
         /// </summary>
-        /// <param name="categoryId">The JSON data to load.</param>
+        /// <param name="json">The JSON data to load.</param>
         /// <returns>True if the data was loaded, otherwise false.</returns>
-        bool LoadFromFile(string categoryId);
+        bool LoadFromFile(string json);
     }
 }
