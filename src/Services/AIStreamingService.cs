@@ -180,7 +180,7 @@ namespace AlneVia.Services
             List<Message> lstMessages,
             string strModel,
             string strVersion,
-            AIServiceType aIService,
+            AIServiceType serviceType,
             Action<string> onChunkReceived,
             Action onCompleted = null,
             Action<Exception> onError = null,
@@ -199,7 +199,7 @@ namespace AlneVia.Services
                 string strJSON = "";
                 
                 // Prepare the appropriate typed object based on service
-                switch (aIService)
+                switch (serviceType)
                 {
                     case AIServiceType.Gemini:
                         // The Gemini endpoint must end with "/" because the model name is appended
@@ -207,29 +207,29 @@ namespace AlneVia.Services
                         // ":streamGenerateContent?key=K". The key travels in the query string, so
                         // no header is added for Gemini below.
                         strURL = strURL + strModel + ":streamGenerateContent?key=" + strKey;
-                        AIGeminiTextRequest strGeminiText = new AIGeminiTextRequest();
-                        strGeminiText.contents = new List<Content>();
+                        AIGeminiTextRequest geminiRequest = new AIGeminiTextRequest();
+                        geminiRequest.contents = new List<Content>();
                         foreach (Message mg in lstMessages)
                         {
                             Content obContent = new Content();
                             obContent.role = mg.role;
                             obContent.parts = new List<AlneVia.Models.Part>();
                             obContent.parts.Add(new AlneVia.Models.Part { text = mg.content });
-                            strGeminiText.contents.Add(obContent);
+                            geminiRequest.contents.Add(obContent);
                         }
-                        strJSON = GetJSON(strGeminiText);
+                        strJSON = GetJSON(geminiRequest);
                         break;
 
                     default:
-                        AICommonTextRequest strCommonRequest = new AICommonTextRequest();
-                        strCommonRequest.model = strModel;
-                        strCommonRequest.stream = true;
-                        strCommonRequest.messages = new List<Message>();
+                        AICommonTextRequest commonRequest = new AICommonTextRequest();
+                        commonRequest.model = strModel;
+                        commonRequest.stream = true;
+                        commonRequest.messages = new List<Message>();
                         foreach (Message mg in lstMessages)
                         {
-                            strCommonRequest.messages.Add(mg);
+                            commonRequest.messages.Add(mg);
                         }
-                        strJSON = GetJSON(strCommonRequest);
+                        strJSON = GetJSON(commonRequest);
                         break;
                 }
 
@@ -241,7 +241,7 @@ namespace AlneVia.Services
                 request.ContentType = "application/json";
                 
                 // Add authorization headers based on service
-                switch (aIService)
+                switch (serviceType)
                 {
                     // Grok and GPT use a bearer token, while Claude uses x-api-key plus a version
                     // header. Gemini gets no auth header.
@@ -270,9 +270,9 @@ namespace AlneVia.Services
                 });
                 
                 // Write request body
-                using (Stream streamwriter = await request.GetRequestStreamAsync().ConfigureAwait(false))
+                using (Stream requestStream = await request.GetRequestStreamAsync().ConfigureAwait(false))
                 {
-                    await streamwriter.WriteAsync(bytesarr, 0, bytesarr.Length, cancellationToken).ConfigureAwait(false);
+                    await requestStream.WriteAsync(bytesarr, 0, bytesarr.Length, cancellationToken).ConfigureAwait(false);
                 }
 
                 // Process streaming response
@@ -281,9 +281,9 @@ namespace AlneVia.Services
                     using (WebResponse response = await request.GetResponseAsync().ConfigureAwait(false))
                     {
                         answered = true;
-                        using (Stream streamReader = response.GetResponseStream())
+                        using (Stream responseStream = response.GetResponseStream())
                         {
-                            using (StreamReader reader = new StreamReader(streamReader))
+                            using (StreamReader reader = new StreamReader(responseStream))
                             {
                                 string line;
                                 bool isStreamComplete = false;
@@ -299,14 +299,14 @@ namespace AlneVia.Services
                                         continue;
                                         
                                     // Check for completion signals based on service
-                                    if (IsCompletionSignal(line, aIService))
+                                    if (IsCompletionSignal(line, serviceType))
                                     {
                                         isStreamComplete = true;
                                         break;
                                     }
                                     
                                     // Process the line based on the AI service
-                                    switch (aIService)
+                                    switch (serviceType)
                                     {
                                         case AIServiceType.Gemini:
                                             ProcessGeminiStreamingLine(line, onChunkReceived);
@@ -387,9 +387,9 @@ namespace AlneVia.Services
             }
         }
 
-        private bool IsCompletionSignal(string line, AIServiceType aIService)
+        private bool IsCompletionSignal(string line, AIServiceType serviceType)
         {
-            switch (aIService)
+            switch (serviceType)
             {
                 case AIServiceType.GPT:
                     return line.Contains("[DONE]");
