@@ -250,7 +250,7 @@ namespace AlneVia.Services
                             var gender = voice.Labels?.ContainsKey("gender") == true ? voice.Labels["gender"] : "unknown";
                             // Any gender other than "male" or "female" keeps this image and does
                             // not advance either counter.
-                            var image = Constants.strAvatarsPath + $"unknown.png";
+                            var image = Constants.strAvatarsPath + "unknown.png";
 
                             switch (gender)
                             {

@@ -206,8 +206,7 @@ namespace AlneVia.Services
                 var topChunksForReranking = initialResults.Take(Math.Min(options.TopK * 2, initialResults.Count)).ToList();
                 // The reranker decides how many results come back and in what order; it receives
                 // TopK as the target.
-                var rerankedResults = await _embeddingService.RerankResultsAsync(query, topChunksForReranking, options.TopK);
-                return rerankedResults;
+                return await _embeddingService.RerankResultsAsync(query, topChunksForReranking, options.TopK);
             }
 
             // Return top K results if reranking is not enabled
