@@ -55,6 +55,13 @@ namespace AlneVia.Services
             // This query's token: once a newer query has cancelled it, this query leaves the flag
             // to the newer one
             CancellationToken queryToken = default;
+            void EndResponding()
+            {
+                lock (_respondingLock)
+                    if (!queryToken.IsCancellationRequested)
+                        _isResponding = false;
+            }
+
             try
             {
                 _logger.LogInformation("Sending query to {ServiceType} with {MessageCount} messages", serviceType, messages.Count);
@@ -91,9 +98,7 @@ namespace AlneVia.Services
                 // query without cancelling this finished one.
                 Action onCompleted = () =>
                 {
-                    lock (_respondingLock)
-                        if (!queryToken.IsCancellationRequested)
-                            _isResponding = false;
+                    EndResponding();
                     _logger.LogInformation("Response completed from {ServiceType}", serviceType);
                     ResponseCompleted?.Invoke(this, EventArgs.Empty);
                 };
@@ -102,9 +107,7 @@ namespace AlneVia.Services
                 // completion.
                 Action<Exception> onError = (ex) =>
                 {
-                    lock (_respondingLock)
-                        if (!queryToken.IsCancellationRequested)
-                            _isResponding = false;
+                    EndResponding();
                     _logger.LogError(ex, "Error in AI response from {ServiceType}", serviceType);
                     ResponseError?.Invoke(this, ex);
                 };
@@ -133,16 +136,12 @@ namespace AlneVia.Services
             {
                 _logger.LogInformation("Operation was cancelled");
                 // A cancel raises no error event. The caller asked for it.
-                lock (_respondingLock)
-                    if (!queryToken.IsCancellationRequested)
-                        _isResponding = false;
+                EndResponding();
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Exception in streaming request");
-                lock (_respondingLock)
-                    if (!queryToken.IsCancellationRequested)
-                        _isResponding = false;
+                EndResponding();
                 ResponseError?.Invoke(this, ex);
             }
         }
