@@ -28,7 +28,7 @@ namespace AlneVia.Services
         private ConcurrentQueue<string> _sentenceQueue = new ConcurrentQueue<string>();
         private ConcurrentQueue<Task<string>> _processingTasks = new ConcurrentQueue<Task<string>>();
         private ConcurrentQueue<string> _audioFileQueue = new ConcurrentQueue<string>();
-        private readonly SemaphoreSlim _processingThrottler = new SemaphoreSlim(3); // Process max 3 sentences at once
+        private readonly SemaphoreSlim _processingThrottler = new SemaphoreSlim(MAX_PARALLEL_SENTENCES);
         
         private readonly object _processingLock = new object();
         private bool _isQueueFinalized = false;
@@ -52,6 +52,7 @@ namespace AlneVia.Services
         private const int MIN_CHUNK_SIZE = 40;     // Minimum characters to avoid choppiness
         private const int IDEAL_CHUNK_SIZE = 150;  // Ideal chunk size for smooth delivery
         private const int MAX_CHUNK_SIZE = 300;    // Maximum size before forcing a break
+        private const int MAX_PARALLEL_SENTENCES = 3; // Sentences synthesized at once
 
         /// <summary>
         /// Event that's fired when speaking state changes between true (speaking) and false (stopped)
@@ -563,7 +564,7 @@ namespace AlneVia.Services
                     // under the lock that EnqueueTextChunk takes, so a later chunk starts a new loop
                     lock (_processingLock)
                     {
-                        hasMore = _isSpeaking || _sentenceQueue.Count > 0 || _processingThrottler.CurrentCount < 3 || _audioFileQueue.Count > 0 || !_isQueueFinalized;
+                        hasMore = _isSpeaking || _sentenceQueue.Count > 0 || _processingThrottler.CurrentCount < MAX_PARALLEL_SENTENCES || _audioFileQueue.Count > 0 || !_isQueueFinalized;
                         if (!hasMore)
                         {
                             _isProcessing = false;
