@@ -117,7 +117,6 @@ namespace ApiStandIn
         // OpenAI: a Bearer key; with "stream": true, server-sent deltas ending with [DONE]
         private async Task OpenAiChatAsync(HttpListenerResponse response, string body)
         {
-
             var json = JObject.Parse(body);
             string reply = LastUserText(json["messages"]);
             if (json.Value<bool?>("stream") != true)
@@ -140,7 +139,6 @@ namespace ApiStandIn
         // OpenAI embeddings: lower-cased words hashed into buckets, normalised
         private async Task OpenAiEmbeddingsAsync(HttpListenerResponse response, string body)
         {
-
             string input = JObject.Parse(body).Value<string>("input") ?? string.Empty;
             await WriteJsonAsync(response, 200, new JObject
             {
@@ -151,7 +149,6 @@ namespace ApiStandIn
         // Anthropic: an x-api-key; event/data lines with content_block_delta, ending with message_stop
         private async Task ClaudeMessagesAsync(HttpListenerResponse response, string body)
         {
-
             string reply = LastUserText(JObject.Parse(body)["messages"]);
             var lines = new List<string> { "event: message_start\ndata: {\"type\":\"message_start\"}\n\n" };
             lines.AddRange(Chunks(reply).Select(chunk => "event: content_block_delta\ndata: " + Compact(new JObject
@@ -167,7 +164,6 @@ namespace ApiStandIn
         // Gemini: a key= in the query; a JSON array streamed one object a line, ending with STOP
         private async Task GeminiStreamAsync(HttpListenerResponse response, string body)
         {
-
             var contents = JObject.Parse(body)["contents"] as JArray ?? new JArray();
             string reply = contents.Reverse()
                 .Where(c => (string)c["role"] == "user")
@@ -199,7 +195,6 @@ namespace ApiStandIn
         // xAI, as this code reads it: one JSON object a line, ending with a finish_reason
         private async Task GrokChatAsync(HttpListenerResponse response, string body)
         {
-
             string reply = LastUserText(JObject.Parse(body)["messages"]);
             var lines = Chunks(reply).Select(chunk => Compact(new JObject
             {
@@ -212,7 +207,6 @@ namespace ApiStandIn
         // ElevenLabs: an xi-api-key; a WAV with a short tone for each character of the text
         private async Task TextToSpeechAsync(HttpListenerResponse response, string body)
         {
-
             string text = JObject.Parse(body).Value<string>("text") ?? string.Empty;
             byte[] audio = Synthesize(text);
             // Making a voice takes a moment, as it does for the real service
@@ -225,7 +219,6 @@ namespace ApiStandIn
 
         private async Task VoicesAsync(HttpListenerResponse response)
         {
-
             JObject Voice(string id, string name, string gender) => new JObject
             {
                 ["voice_id"] = id,
