@@ -49,9 +49,7 @@ namespace AlneVia
                 }
 
                 var appConfig = new AppConfig(loggerFactory.CreateLogger<AppConfig>());
-                var configFile = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelrofenAssistant", "config.json");
-                if (File.Exists(configFile))
+                if (File.Exists(appConfig.ConfigFilePath))
                     appConfig.Reload();
                 else
                     appConfig.Save();

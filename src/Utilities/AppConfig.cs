@@ -14,6 +14,9 @@ namespace AlneVia.Utilities
         private readonly string _configFilePath;
         private dynamic _configData;
 
+        // The file that Save writes and Reload reads
+        public string ConfigFilePath => _configFilePath;
+
         public AppConfig(ILogger<AppConfig> logger)
         {
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
